@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using System.IO;
 using System.Windows.Forms;
-using AppLog = AppUtil.Log;
 
 namespace MiraiSeedBackGround
 {
@@ -32,6 +31,14 @@ namespace MiraiSeedBackGround
         private static UploadList mUploadList = new UploadList();
         private static DownloadList mDownloadList = new DownloadList();
         private static WebApiCtrl mWebApiCtrl;
+
+        /// <summary>
+        /// ログ操作モジュール(AppUtil.Log)
+        /// </summary>
+        private static AppLog AppLog
+        {
+            get { return AppUtil.Log; }
+        }
 
         /// <summary>
         /// NONE means still in progress inside an Exec method. It becomes SUCCESS at the end only
@@ -1081,7 +1088,7 @@ namespace MiraiSeedBackGround
                     int step = (1 + successCount);
                     // Download progress fills 0 to 0.7 of the bar, and the move to the download
                     // folder fills 0.7 to 1.0.
-                    progress.Report(new AppUtil.ProgressInfo(throwMax: max, throwStep: step, throwStart: 0, throwWidth: 0.7f));
+                    progress.Report(new AppUtil.ProgressInfo(max: max, value: step, startRate: 0, maxRate: 0.7f));
                 }
             }
 
@@ -1197,7 +1204,7 @@ namespace MiraiSeedBackGround
 
                         int max = mDownloadList.fileList.Count() + 1;
                         int step = 1;
-                        progress.Report(new AppUtil.ProgressInfo(throwMax: max, throwStep: step, throwStart: 0, throwWidth: 0.7f));
+                        progress.Report(new AppUtil.ProgressInfo(max: max, value: step, startRate: 0, maxRate: 0.7f));
                         // The setting is in seconds and is turned into milliseconds here, so a
                         // value of 5 waits 5000 ms before the first file request.
                         await Task.Delay(AppUtil.Config.FileDownloadStartIntervalSecond * 1000);
@@ -1289,7 +1296,7 @@ namespace MiraiSeedBackGround
                         //進捗バー更新
                         int throwMax = mDownloadList.fileList.Count() + 1;
                         int throwStep = itemIndex + 2;
-                        progress.Report(new AppUtil.ProgressInfo(throwMax: throwMax, throwStep: throwStep, throwStart: 0, throwWidth: 0.7f));
+                        progress.Report(new AppUtil.ProgressInfo(max: throwMax, value: throwStep, startRate: 0, maxRate: 0.7f));
                     }
                 }
 
