@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+
+namespace MiraiSeedBackGround
+{
+    /// <summary>
+    /// アップロードリスト
+    /// </summary>
+    [Serializable]
+    class UploadList
+    {
+        /// <summary>
+        /// テーブルファイルのZIPリスト
+        /// </summary>
+        public List<RequestItem> tableZipList = new List<RequestItem>();
+
+        /// <summary>
+        /// 漢字画像のZIPリスト
+        /// </summary>
+        public List<RequestItem> ykanjiImageZipList = new List<RequestItem>();
+    }
+}
