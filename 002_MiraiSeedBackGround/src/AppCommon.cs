@@ -266,6 +266,7 @@ namespace MiraiSeedBackGround
                         return true;
                     }
 
+                    // 進捗はテーブルファイルのZIPと画像フォルダ2つの3段階
                     string tempRoot = Path.GetDirectoryName(destDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
 
                     //テーブルファイル
