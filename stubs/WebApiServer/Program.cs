@@ -12,6 +12,8 @@
 //   modules.csv              1行に「moduleId,状態(0:登録 1:更新 2:削除 3:順序変更)」
 //   versions.csv             「kanjiVersion,値」「moduleVersion,値」
 //   received/data, received/images   受け取ったアップロードファイル(サーバが作る)
+//   tokens.txt               発行中のトークン(1行に1つ。起動時に読み、openApi・closeApi で書き直す。
+//                            本物のサーバのように、再起動してもトークンは closeApi まで有効)
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -71,6 +73,15 @@ namespace WebApiServer
             mRandomString = randomString;
             mHash = hash;
             mClockOffsetMinutes = clockOffsetMinutes;
+            if (File.Exists(TokensPath()))
+            {
+                mTokens.UnionWith(File.ReadAllLines(TokensPath()).Where(line => line != ""));
+            }
+        }
+
+        private string TokensPath()
+        {
+            return Path.Combine(mDataDir, "tokens.txt");
         }
 
         public void Run(int port)
@@ -138,6 +149,7 @@ namespace WebApiServer
                 if (route == "authentication/closeApi")
                 {
                     mTokens.Remove(token);
+                    File.WriteAllLines(TokensPath(), mTokens);
                     return Send(context, 200, new Dictionary<string, object>());
                 }
             }
@@ -199,6 +211,7 @@ namespace WebApiServer
             lock (mTokens)
             {
                 mTokens.Add(token);
+                File.WriteAllLines(TokensPath(), mTokens);
             }
             return Send(context, 200, new Dictionary<string, object> { { "token", token } });
         }

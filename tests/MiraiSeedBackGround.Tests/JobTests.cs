@@ -125,6 +125,45 @@ namespace MiraiSeedBackGround.Tests
         }
 
         [Fact]
+        public void Failure_ModuleMissing_SavedListResumesWithSavedTokenAfterServerRestart()
+        {
+            using (ProgramRun run = new ProgramRun())
+            {
+                run.WriteFile("server/tables/m_kanji.csv", "kanji\n山\n");
+                run.WriteFile("server/modules/mA/index.html", "A");
+                run.WriteFile("server/modules.csv", "mA,0\nmC,3\n");
+                run.StartServer();
+
+                Process first = run.Start("2");
+                run.WaitUntil(() => File.Exists(DocFile(run, "BgDownloadList.dat")));
+                Thread.Sleep(500);
+                Assert.Contains("処理失敗。リトライ最大回数まで実施済[DOWNLOAD]", run.Log);
+                Assert.False(first.HasExited);
+                run.Kill(first);
+                string listDate = Path.GetFileName(Directory.GetDirectories(Path.Combine(run.Work, "dltemp")).Single());
+
+                // サーバを再起動してもトークンは有効で、保存された一覧の残りを認証し直さずに取得する
+                run.StopServer();
+                run.WriteFile("server/modules/mC/index.html", "C");
+                run.StartServer();
+                int resumed = run.Log.Length;
+                run.WaitForExit(run.Start("0"));
+
+                string log = run.Log.Substring(resumed);
+                int request = log.IndexOf("データダウンロード要求。[mC]");
+                Assert.True(request >= 0, log);
+                Assert.DoesNotContain("認証要求成功。", log.Substring(0, request));
+                Assert.Contains("BG処理成功", log);
+                string listDir = Path.Combine(run.Work, "dl", listDate);
+                Assert.True(File.Exists(Path.Combine(listDir, "m_kanji.csv")));
+                Assert.Equal("A", File.ReadAllText(Path.Combine(listDir, "mA", "index.html")));
+                Assert.Equal("C", File.ReadAllText(Path.Combine(listDir, "mC", "index.html")));
+                Assert.False(File.Exists(DocFile(run, "BgProcCtrlList.dat")));
+                Assert.False(File.Exists(DocFile(run, "BgDownloadList.dat")));
+            }
+        }
+
+        [Fact]
         public void Error_ClockDifferenceOrWrongSchoolCode_ShowsErrorAndDeletesSavedState()
         {
             foreach (bool clock in new[] { true, false })
