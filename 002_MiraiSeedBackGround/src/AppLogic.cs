@@ -112,9 +112,9 @@ namespace MiraiSeedBackGround
                                 if (Math.Abs(diffTime.TotalMinutes) > AppUtil.Config.AllowDifferMinutes)
                                 {
                                     AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, string.Format("サーバと端末のシステム日時差異が許容範囲外。差異許容範囲:{0}分。server=[{1}], tablet=[{2}]", AppUtil.Config.AllowDifferMinutes, retSyatemTime.serverDateTime.ToString(), localTime.ToString()));
-                                    // The message uses the hour and minute parts, so a gap of -1 h
-                                    // 30 min shows as 1 and 30.
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("DIFFER_SERVER_TIME"), Math.Abs(diffTime.Hours), Math.Abs(diffTime.Minutes));
+                                    // The message uses the whole hours, days included, and the
+                                    // minute part, so a gap of -1 day 1 h 30 min shows as 25 and 30.
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("DIFFER_SERVER_TIME"), Math.Abs((int)diffTime.TotalHours), Math.Abs(diffTime.Minutes));
                                     mBgProcCtrl.procList[index].status = BgProcItem.STATUS.ERROR;
 
                                     // A clock mismatch is ERROR, not RETRY, so it ends the run and
