@@ -52,12 +52,16 @@ namespace MiraiSeedBackGround
                     // mutex test, so a second instance can also stop here.
                     if (di.IsReady && di.TotalFreeSpace < 104857600)
                     {
-                        MessageBox.Show(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DISCSPACE_SHORTAGE)
-                            + di.TotalFreeSpace.ToString(),
-                            AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE),
-                            MessageBoxButtons.OK,
-                            MessageBoxIcon.Error
-                            );
+                        // Event-driven runs exit silently, as at the network check below.
+                        if (reqestTYpe != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
+                        {
+                            MessageBox.Show(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DISCSPACE_SHORTAGE)
+                                + di.TotalFreeSpace.ToString(),
+                                AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE),
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Error
+                                );
+                        }
                         return;
                     }
 
