@@ -167,12 +167,15 @@ namespace MiraiSeedBackGround
             string osCaption = "";
             string osVersion = "";
             ManagementClass osClass = new ManagementClass("Win32_OperatingSystem");
-            foreach (ManagementObject osObject in osClass.GetInstances())
+            ManagementObjectCollection osObjects = osClass.GetInstances();
+            foreach (ManagementObject osObject in osObjects)
             {
                 osCaption = osObject["Caption"].ToString();
                 osVersion = osObject["Version"].ToString();
                 osObject.Dispose();
             }
+            osObjects.Dispose();
+            osClass.Dispose();
             mUserAgentStr = fileName + " (" + osCaption + "/Version:" + osVersion + ")";
             webApiHttpClient.DefaultRequestHeaders.Add("User-Agent", mUserAgentStr);
             // Config values are in milliseconds. Example: 30000 gives a 30-second limit for each

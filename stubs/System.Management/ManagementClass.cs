@@ -1,6 +1,7 @@
 // WMI (System.Management) の置き換え。Windows 以外でのビルドで使う。
 // WMI は Windows のサービスで、Mono の System.Management は Win32_OperatingSystem の取得で
 // NotImplementedException となるため、WebApiCtrl が呼ぶメンバーだけをこのマシンの情報で返す。
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,7 +11,7 @@ namespace System.Management
     /// <summary>
     /// WMI クラス。Win32_OperatingSystem のみ扱う。
     /// </summary>
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string mPath;
 
@@ -22,17 +23,17 @@ namespace System.Management
         /// <summary>
         /// インスタンス一覧。Win32_OperatingSystem はこのマシンの OS 1件(Caption, Version)。
         /// </summary>
-        public ManagementObject[] GetInstances()
+        public ManagementObjectCollection GetInstances()
         {
             if (mPath != "Win32_OperatingSystem")
             {
-                return new ManagementObject[0];
+                return new ManagementObjectCollection(new ManagementObject[0]);
             }
 
             Dictionary<string, object> properties = new Dictionary<string, object>();
             properties["Caption"] = GetOsCaption();
             properties["Version"] = Environment.OSVersion.Version.ToString();
-            return new ManagementObject[] { new ManagementObject(properties) };
+            return new ManagementObjectCollection(new ManagementObject[] { new ManagementObject(properties) });
         }
 
         /// <summary>
@@ -50,6 +51,32 @@ namespace System.Management
                 }
             }
             return Environment.OSVersion.VersionString;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// GetInstances の結果。列挙と Dispose のみ。
+    /// </summary>
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly ManagementObject[] mObjects;
+
+        internal ManagementObjectCollection(ManagementObject[] objects)
+        {
+            mObjects = objects;
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return mObjects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
