@@ -1,4 +1,4 @@
-// 002_MiraiSeedBackGround の Web API サーバの置き換え(スタブ)。
+// MiraiSeedBackGround の Web API サーバの置き換え(スタブ)。
 // WebApiCtrl.cs が呼ぶ URL(ServerURL + "class/method")・クエリ・マルチパート項目・JSON の形だけを、
 // 127.0.0.1 の HttpListener で受けて、自分のデータフォルダと要求から答えを作る。
 // サインインは起動時に登録した端末(学校コード・ログインURLランダム文字列・ハッシュ値)だけを通す。

@@ -23,10 +23,10 @@ namespace MiraiSeedBackGround.Tests
             string configuration = bin.Parent.Name;
             string root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
 
-            string startupUri = XDocument.Load(Path.Combine(root, "001_SimplePatch", "src", "App.xaml")).Root.Attribute("StartupUri").Value;
+            string startupUri = XDocument.Load(Path.Combine(root, "SimplePatch", "src", "App.xaml")).Root.Attribute("StartupUri").Value;
             string baml = Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant();
 
-            Assembly exe = Assembly.ReflectionOnlyLoadFrom(Path.Combine(root, "001_SimplePatch", "bin", configuration, "net48", "SimplePatch.exe"));
+            Assembly exe = Assembly.ReflectionOnlyLoadFrom(Path.Combine(root, "SimplePatch", "bin", configuration, "net48", "SimplePatch.exe"));
             using (Stream stream = exe.GetManifestResourceStream("SimplePatch.g.resources"))
             using (ResourceReader reader = new ResourceReader(stream))
             {

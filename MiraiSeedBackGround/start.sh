@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# 002_MiraiSeedBackGround をこのマシンで起動する。タブレットで学習アプリが起動するのと同じく要求種別(0|1|2)を渡す。
+# MiraiSeedBackGround をこのマシンで起動する。タブレットで学習アプリが起動するのと同じく要求種別(0|1|2)を渡す。
 # 作業フォルダに起動ファイル・設定・オンライン認証済みの端末情報を用意し、Web API サーバの置き換え
 # (stubs/WebApiServer)と、画面がなければ Xvfb を起動して mono で実行する。終了時に起動したものを止める。
 #
-# 使い方: 002_MiraiSeedBackGround/start.sh [0|1|2]
+# 使い方: MiraiSeedBackGround/start.sh [0|1|2]
 #   MIRAISEED_WORK            作業フォルダ(既定: リポジトリの run/)
 #   MIRAISEED_PORT            サーバのポート(既定: 18080)
 #   MIRAISEED_SCHOOL_CODE, MIRAISEED_RANDOM_STRING, MIRAISEED_HASH
@@ -19,7 +19,7 @@ school=${MIRAISEED_SCHOOL_CODE:-S0001}
 random=${MIRAISEED_RANDOM_STRING:-R0001}
 hash=${MIRAISEED_HASH:-H0001}
 
-bin="$top/002_MiraiSeedBackGround/bin/Debug/net48"
+bin="$top/MiraiSeedBackGround/bin/Debug/net48"
 server="$top/stubs/WebApiServer/bin/Debug/net48/WebApiServer.exe"
 if [ ! -f "$bin/MiraiSeedBackGround.exe" ] || [ ! -f "$server" ]; then
   dotnet build "$top/MiraiSeed.sln" -v q
