@@ -100,7 +100,7 @@ namespace MiraiSeedBackGround
                         if (mBgProcCtrl.procList[index].type == BgProcItem.TYPE.SYSTEM_TIME)
                         {
                             WebApiCtrl.ResultSystemTime retSyatemTime = await mWebApiCtrl.RequestSystemDatetime();
-                            if (retSyatemTime.result == WebApiCtrl.ERROR_CODE.SUCCESS)
+                            if (retSyatemTime.result == WebApiCtrl.ERROR_CODE.NORMAL)
                             {
                                 //システム日時差異チェック
                                 DateTime localTime = DateTime.Now;
@@ -139,7 +139,7 @@ namespace MiraiSeedBackGround
 
                             WebApiCtrl.ResultUserAuth retUserAuth = new WebApiCtrl.ResultUserAuth();
                             retUserAuth = await mWebApiCtrl.RequestUserAuth(AppUtil.Config.SchoolCode, AppUtil.Config.LoginURLRandomString, AppUtil.Config.HashString, macAddress);
-                            if (retUserAuth.result == WebApiCtrl.ERROR_CODE.SUCCESS)
+                            if (retUserAuth.result == WebApiCtrl.ERROR_CODE.NORMAL)
                             {
                                 mBgProcCtrl.procList[index].status = BgProcItem.STATUS.SUCCESS;
                                 // The token is kept on mBgProcCtrl, where the data steps and END
@@ -154,7 +154,7 @@ namespace MiraiSeedBackGround
                             }
                             else
                             {
-                                // Any auth result other than SUCCESS or RETRY is final. The
+                                // Any auth result other than NORMAL or RETRY is final. The
                                 // specific code only selects the reason text, and codes not listed
                                 // get an empty reason.
                                 mBgProcCtrl.procList[index].status = BgProcItem.STATUS.ERROR;
@@ -643,11 +643,11 @@ namespace MiraiSeedBackGround
                 {
                     if (mUploadList.tableZipList[index].status != RequestItem.STATUS.SUCCESS)
                     {
-                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.SUCCESS;
+                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.NORMAL;
                         // Table zips are sent one by one. The first failure stops the loop, and
                         // the rest keep their status for the retry.
                         retCode = await mWebApiCtrl.RequestUpload(token, mUploadList.tableZipList[index].name, AppUtil.Config.AplVersion);
-                        if (retCode == WebApiCtrl.ERROR_CODE.SUCCESS)
+                        if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                         {
                             string dirName = System.IO.Path.GetDirectoryName(mUploadList.tableZipList[index].name);
                             string uploadedDir = System.IO.Path.Combine(AppUtil.Config.ULDirPath, DIR_NAME_UPLOADED);
@@ -709,7 +709,7 @@ namespace MiraiSeedBackGround
                                 // up to 4 times, with a random wait after each failure. A token
                                 // error stops the checks at once.
                                 WebApiCtrl.ERROR_CODE retCode = await mWebApiCtrl.RequestCheck(token);
-                                if (retCode == WebApiCtrl.ERROR_CODE.SUCCESS)
+                                if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                                 {
                                     doImageUpload = true;
                                     break;
@@ -737,7 +737,7 @@ namespace MiraiSeedBackGround
                             }
 
                             WebApiCtrl.ERROR_CODE retCodeZip = await mWebApiCtrl.RequestImageUpload(token, mUploadList.ykanjiImageZipList[index].name, AppUtil.Config.AplVersion);
-                            if (retCodeZip == WebApiCtrl.ERROR_CODE.SUCCESS)
+                            if (retCodeZip == WebApiCtrl.ERROR_CODE.NORMAL)
                             {
                                 mUploadList.ykanjiImageZipList[index].status = RequestItem.STATUS.SUCCESS;
                             }
@@ -870,7 +870,7 @@ namespace MiraiSeedBackGround
                 mDownloadList.fileList.Clear();
 
                 WebApiCtrl.ResultUserDataList retUserDataList = await mWebApiCtrl.RequestUserDownloadList(token);
-                if (retUserDataList.result == WebApiCtrl.ERROR_CODE.SUCCESS)
+                if (retUserDataList.result == WebApiCtrl.ERROR_CODE.NORMAL)
                 {
                     mDownloadList.dlListID = retUserDataList.info.downloadListId;
                     string firstDlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, DIR_NAME_FIRST_DOWNLOAD);
@@ -924,11 +924,11 @@ namespace MiraiSeedBackGround
                     if (mDownloadList.fileList[itemIndex].status != RequestItem.STATUS.SUCCESS)
                     {
                         string dlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, DIR_NAME_FIRST_DOWNLOAD);
-                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.SUCCESS;
+                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.NORMAL;
                         // Files already SUCCESS are skipped, so a resumed list downloads only the
                         // rest.
                         retCode = await mWebApiCtrl.RequestUserDataDownload(token, mDownloadList.fileList[itemIndex].name, mDownloadList.dlListID, dlTempDir);
-                        if (retCode == WebApiCtrl.ERROR_CODE.SUCCESS)
+                        if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                         {
                             // The archive is the server name plus ".zip". A failed unzip also
                             // removes the matching ".csv", so a partial extract is not moved on.
@@ -1112,7 +1112,7 @@ namespace MiraiSeedBackGround
                     mDownloadList.fileList.Clear();
 
                     WebApiCtrl.ResultDownloadList retDownloadList = await mWebApiCtrl.RequestDownloadList(token, AppUtil.Config.LastDLDate, AppUtil.Config.ModuleVersion, AppUtil.Config.KanjiVersion, AppUtil.Config.AplVersion);
-                    if (retDownloadList.result == WebApiCtrl.ERROR_CODE.SUCCESS)
+                    if (retDownloadList.result == WebApiCtrl.ERROR_CODE.NORMAL)
                     {
                         // createDateTime names both the temp and the download subfolder, so it
                         // must stay inside both.
@@ -1233,10 +1233,10 @@ namespace MiraiSeedBackGround
                     if (mDownloadList.fileList[itemIndex].status != RequestItem.STATUS.SUCCESS)
                     {
                         string dlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate);
-                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.SUCCESS;
+                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.NORMAL;
                         retCode = await mWebApiCtrl.RequestDataDownload(token, mDownloadList.fileList[itemIndex].name, mDownloadList.dlListID,
                                                                         dlTempDir, mDownloadList.fileList[itemIndex].isModule);
-                        if (retCode == WebApiCtrl.ERROR_CODE.SUCCESS)
+                        if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                         {
                             string zipFilePath = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate, mDownloadList.fileList[itemIndex].name) + ".zip";
                             string destDir = "";

@@ -145,7 +145,6 @@ namespace MiraiSeedBackGround
         public enum ERROR_CODE
         {
             NORMAL = 0,
-            SUCCESS = NORMAL,
             RETRY,
             ERROR_SCHOOL_CODE,
             ERROR_RANDOM_URL,
