@@ -99,8 +99,8 @@ namespace MiraiSeedBackGround
                         // token every later request uses.
                         if (mBgProcCtrl.procList[index].type == BgProcItem.TYPE.SYSTEM_TIME)
                         {
-                            WebApiCtrl.ResultSystemTime retSyatemTime = await mWebApiCtrl.RequestSystemDatetime();
-                            if (retSyatemTime.result == WebApiCtrl.ERROR_CODE.NORMAL)
+                            WebApiCtrl.ResultSystemTime retSystemTime = await mWebApiCtrl.RequestSystemDatetime();
+                            if (retSystemTime.result == WebApiCtrl.ERROR_CODE.NORMAL)
                             {
                                 //システム日時差異チェック
                                 DateTime localTime = DateTime.Now;
@@ -108,10 +108,10 @@ namespace MiraiSeedBackGround
                                 // compared on total minutes with the sign dropped. With
                                 // AllowDifferMinutes 5, a tablet 6 minutes fast or 6 minutes slow
                                 // both fail.
-                                TimeSpan diffTime = retSyatemTime.serverDateTime - localTime;
+                                TimeSpan diffTime = retSystemTime.serverDateTime - localTime;
                                 if (Math.Abs(diffTime.TotalMinutes) > AppUtil.Config.AllowDifferMinutes)
                                 {
-                                    AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, string.Format("サーバと端末のシステム日時差異が許容範囲外。差異許容範囲:{0}分。server=[{1}], tablet=[{2}]", AppUtil.Config.AllowDifferMinutes, retSyatemTime.serverDateTime.ToString(), localTime.ToString()));
+                                    AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, string.Format("サーバと端末のシステム日時差異が許容範囲外。差異許容範囲:{0}分。server=[{1}], tablet=[{2}]", AppUtil.Config.AllowDifferMinutes, retSystemTime.serverDateTime.ToString(), localTime.ToString()));
                                     // The message uses the whole hours, days included, and the
                                     // minute part, so a gap of -1 day 1 h 30 min shows as 25 and 30.
                                     mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("DIFFER_SERVER_TIME"), Math.Abs((int)diffTime.TotalHours), Math.Abs(diffTime.Minutes));

@@ -32,13 +32,13 @@ namespace MiraiSeedBackGround
                 // 多重起動チェック
                 using (Mutex mutex = new Mutex(false, Application.ProductName))
                 {
-                    int reqestTYpe = 0;
+                    int requestType = 0;
                     // A non-numeric argument makes int.Parse throw FormatException, which the
                     // final catch handles.
                     if (args.Length != 0)
                     {
                         //引数がないときは0
-                        reqestTYpe = int.Parse(args[0]);
+                        requestType = int.Parse(args[0]);
                     }
 
 
@@ -53,7 +53,7 @@ namespace MiraiSeedBackGround
                     if (di.IsReady && di.TotalFreeSpace < 104857600)
                     {
                         // Event-driven runs exit silently, as at the network check below.
-                        if (reqestTYpe != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
+                        if (requestType != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
                         {
                             MessageBox.Show(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DISCSPACE_SHORTAGE)
                                 + di.TotalFreeSpace.ToString(),
@@ -71,7 +71,7 @@ namespace MiraiSeedBackGround
                     {
                         // プログラム開始ログの書き込み
                         AppUtil.Log.WritelLog(AppLog.LOG_LEVEL.DEBUG,
-                            string.Format("Start. reqType=[{0}]", reqestTYpe));
+                            string.Format("Start. reqType=[{0}]", requestType));
 
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
@@ -81,7 +81,7 @@ namespace MiraiSeedBackGround
                         {
                             // Event-driven runs exit silently; only user-started runs show a
                             // dialog.
-                            if (reqestTYpe != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
+                            if (requestType != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
                             {
                                 MessageBox.Show(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_NETWORK_ERROR),
                                     AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE),
@@ -95,7 +95,7 @@ namespace MiraiSeedBackGround
                         if (!AppUtil.Common.CompleteOnlineAuth())
                         {
                             AppUtil.Log.WritelLog(AppLog.LOG_LEVEL.WARN, "オンライ認証未実施端末のためBG処理は実施しません。");
-                            if (reqestTYpe != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
+                            if (requestType != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
                             {
                                 //メッセージボックス表示(ユーザー起因の次のがどの場合)
                                 MessageBox.Show(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ONLINE_AUTH_NOT_COMP),
@@ -107,7 +107,7 @@ namespace MiraiSeedBackGround
                         }
 
                         //ロジック実行
-                        new MainForm(reqestTYpe);
+                        new MainForm(requestType);
                         // With no main form passed, the message loop keeps running until
                         // Application.Exit is called.
                         Application.Run();
@@ -116,11 +116,11 @@ namespace MiraiSeedBackGround
                     {
                         // 多重起動終了ログの書き込み
                         AppUtil.Log.WritelLog(AppLog.LOG_LEVEL.WARN,
-                            string.Format("BG処理実施中のため多重起動はできません。[処理種別:{0}]", reqestTYpe));
+                            string.Format("BG処理実施中のため多重起動はできません。[処理種別:{0}]", requestType));
 
                         // Only user-started runs show the balloon; event-driven duplicates just
                         // log and exit.
-                        if (reqestTYpe != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
+                        if (requestType != AppUtil.REQUEST_SERVER_SYNC_FROM_EVENT)
                         {
                             //監視IからBG起動の際に多重起動だった場合、憑依してメッセージバルーンを表示する。
 
