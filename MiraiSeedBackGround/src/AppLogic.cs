@@ -570,7 +570,7 @@ namespace MiraiSeedBackGround
                 List<string> imageList = new List<string>();
 
                 //アップロード対象ファイルをテンポラリフォルダへ移動する。
-                if (await AppUtil.Common.MoveUploadFilesToTempDirectory(srcDir, destDir, new MoveDirectryProgressInfo(progress, throwStart: 0, throwWidth: 0.2f)) == false)
+                if (await AppUtil.Common.MoveUploadFilesToTempDirectory(srcDir, destDir, new MoveDirectryProgressInfo(progress, startRate: 0, maxRate: 0.2f)) == false)
                 {
                     ret.result = BgProcItem.STATUS.ERROR;
                 }
@@ -578,7 +578,7 @@ namespace MiraiSeedBackGround
 
                 else if (await AppUtil.Common.CreatUploadFile(destDir, FILENAME_UPLOAD_LIST_CSV, FILEPREFIX_UPLOAD_TABLES,
                                             FILEPREFIX_UPLOAD_Y_FOLDER, FILEPREFIX_UPLOAD_Y_KANJI,
-                                            FILEPREFIX_UPLOAD_T_FOLDER, FILEPREFIX_UPLOAD_T_KANJI, dateString, new MoveDirectryProgressInfo(progress, throwStart: 0.2f, throwWidth: 0.2f)) == false)
+                                            FILEPREFIX_UPLOAD_T_FOLDER, FILEPREFIX_UPLOAD_T_KANJI, dateString, new MoveDirectryProgressInfo(progress, startRate: 0.2f, maxRate: 0.2f)) == false)
                 {
                     ret.result = BgProcItem.STATUS.ERROR;
                 }
@@ -629,7 +629,7 @@ namespace MiraiSeedBackGround
                 }
             }
             //アップロード処理
-            MoveDirectryProgressInfo progressInfo = new MoveDirectryProgressInfo(progress, throwStart: 0.4f, throwWidth: 0.6f);
+            MoveDirectryProgressInfo progressInfo = new MoveDirectryProgressInfo(progress, startRate: 0.4f, maxRate: 0.6f);
             // With nothing to send, the step counts as success.
             if ((mUploadList.tableZipList.Count() == 0) && (mUploadList.ykanjiImageZipList.Count() == 0))
             {
@@ -683,12 +683,12 @@ namespace MiraiSeedBackGround
                         }
 
                         //進捗バー更新
-                        int throwMax = mUploadList.tableZipList.Count() + mUploadList.ykanjiImageZipList.Count();
+                        int max = mUploadList.tableZipList.Count() + mUploadList.ykanjiImageZipList.Count();
                         // Both lists share one count. With 3 table zips and 2 image zips, the
                         // second table reports 2 of 5 and the first image 4 of 5, within the 0.4
                         // to 1.0 band.
-                        int throwStep = index + 1;
-                        progressInfo.Report(throwMax, throwStep);
+                        int step = index + 1;
+                        progressInfo.Report(max, step);
                     }
                 }
 
@@ -768,9 +768,9 @@ namespace MiraiSeedBackGround
                             }
 
                             //進捗バー更新
-                            int throwMax = mUploadList.tableZipList.Count() + mUploadList.ykanjiImageZipList.Count();
-                            int throwStep = mUploadList.tableZipList.Count() + index + 1;
-                            progressInfo.Report(throwMax, throwStep);
+                            int max = mUploadList.tableZipList.Count() + mUploadList.ykanjiImageZipList.Count();
+                            int step = mUploadList.tableZipList.Count() + index + 1;
+                            progressInfo.Report(max, step);
                         }
                     }
                 }
@@ -969,11 +969,11 @@ namespace MiraiSeedBackGround
                         }
 
                         //進捗バー更新
-                        int throwMax = mDownloadList.fileList.Count() + 1;
+                        int max = mDownloadList.fileList.Count() + 1;
                         // The +2 counts one unit for the list request and one for this file, so
                         // the last of 4 files reports 5 of 5.
-                        int throwStep = itemIndex + 2;
-                        progress.Report(new AppUtil.ProgressInfo(throwMax, throwStep));
+                        int step = itemIndex + 2;
+                        progress.Report(new AppUtil.ProgressInfo(max, step));
                     }
                 }
 
@@ -1294,9 +1294,9 @@ namespace MiraiSeedBackGround
                         }
 
                         //進捗バー更新
-                        int throwMax = mDownloadList.fileList.Count() + 1;
-                        int throwStep = itemIndex + 2;
-                        progress.Report(new AppUtil.ProgressInfo(max: throwMax, value: throwStep, startRate: 0, maxRate: 0.7f));
+                        int max = mDownloadList.fileList.Count() + 1;
+                        int step = itemIndex + 2;
+                        progress.Report(new AppUtil.ProgressInfo(max: max, value: step, startRate: 0, maxRate: 0.7f));
                     }
                 }
 
@@ -1319,7 +1319,7 @@ namespace MiraiSeedBackGround
                     // advance below.
                     AppUtil.Common.DeleteDirectory(srcDir);
                 }
-                else if (await AppUtil.Common.MoveDownloadFilesToDirectory(srcDir, dlDestDir, new MoveDirectryProgressInfo(progress, throwStart: 0.7f, throwWidth: 0.3f)) == false)
+                else if (await AppUtil.Common.MoveDownloadFilesToDirectory(srcDir, dlDestDir, new MoveDirectryProgressInfo(progress, startRate: 0.7f, maxRate: 0.3f)) == false)
                 {
                     ret.result = BgProcItem.STATUS.ERROR;
                     ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "ダウンロードエラー", "ダウンロードフォルダへのファイル移動に失敗しました。");

@@ -8,11 +8,11 @@ namespace MiraiSeedBackGround
 
         public float startRate;
         public float maxRate;
-        public MoveDirectryProgressInfo(IProgress<AppUtil.ProgressInfo> progress, float throwStart, float throwWidth)
+        public MoveDirectryProgressInfo(IProgress<AppUtil.ProgressInfo> progress, float startRate, float maxRate)
         {
             this.progress = progress;
-            this.startRate = throwStart;
-            this.maxRate = throwWidth;
+            this.startRate = startRate;
+            this.maxRate = maxRate;
         }
         /// <summary>
         /// Sends each step count with this job's start and end share of overall progress; progress

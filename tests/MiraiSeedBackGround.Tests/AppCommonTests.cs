@@ -17,7 +17,7 @@ namespace MiraiSeedBackGround.Tests
 
         private static MoveDirectryProgressInfo Progress()
         {
-            return new MoveDirectryProgressInfo(new NullProgress(), throwStart: 0, throwWidth: 1);
+            return new MoveDirectryProgressInfo(new NullProgress(), startRate: 0, maxRate: 1);
         }
 
         private static string[] EntryNames(string zip)
