@@ -114,7 +114,7 @@ namespace MiraiSeedBackGround
                                     AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, string.Format("サーバと端末のシステム日時差異が許容範囲外。差異許容範囲:{0}分。server=[{1}], tablet=[{2}]", AppUtil.Config.AllowDifferMinutes, retSystemTime.serverDateTime.ToString(), localTime.ToString()));
                                     // The message uses the whole hours, days included, and the
                                     // minute part, so a gap of -1 day 1 h 30 min shows as 25 and 30.
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("DIFFER_SERVER_TIME"), Math.Abs((int)diffTime.TotalHours), Math.Abs(diffTime.Minutes));
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DIFFER_SERVER_TIME), Math.Abs((int)diffTime.TotalHours), Math.Abs(diffTime.Minutes));
                                     mBgProcCtrl.procList[index].status = BgProcItem.STATUS.ERROR;
 
                                     // A clock mismatch is ERROR, not RETRY, so it ends the run and
@@ -161,27 +161,27 @@ namespace MiraiSeedBackGround
 
                                 if (retUserAuth.result == WebApiCtrl.ERROR_CODE.ERROR_SCHOOL_CODE)
                                 {
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("AUTH_ERROR"), "学校コード不正");
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_AUTH_ERROR), "学校コード不正");
                                 }
                                 else if (retUserAuth.result == WebApiCtrl.ERROR_CODE.ERROR_RANDOM_URL)
                                 {
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("AUTH_ERROR"), "ログインURLランダム不正");
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_AUTH_ERROR), "ログインURLランダム不正");
                                 }
                                 else if (retUserAuth.result == WebApiCtrl.ERROR_CODE.ERROR_SCHOOL_AGREEMENT)
                                 {
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("AUTH_ERROR"), "学校契約不正");
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_AUTH_ERROR), "学校契約不正");
                                 }
                                 else if (retUserAuth.result == WebApiCtrl.ERROR_CODE.ERROR_HASH)
                                 {
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("AUTH_ERROR"), "ハッシュ値不正");
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_AUTH_ERROR), "ハッシュ値不正");
                                 }
                                 else if (retUserAuth.result == WebApiCtrl.ERROR_CODE.ERROR_MAC_ADDRESS)
                                 {
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("AUTH_ERROR"), "MACアドレス不正");
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_AUTH_ERROR), "MACアドレス不正");
                                 }
                                 else
                                 {
-                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage("AUTH_ERROR"), "");
+                                    mBgProcCtrl.error = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_AUTH_ERROR), "");
                                 }
 
                                 break;
@@ -193,7 +193,7 @@ namespace MiraiSeedBackGround
                             // first attempt. A retry arrives with status RETRY and skips them.
                             if (mBgProcCtrl.procList[index].status == BgProcItem.STATUS.NONE)
                             {
-                                AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage("USER_DATA_DOWNLOAD_START"));
+                                AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_USER_DATA_DOWNLOAD_START));
                                 progress.Report(new AppUtil.ProgressInfo(10, 0));
                             }
 
@@ -211,13 +211,13 @@ namespace MiraiSeedBackGround
                                 break;
                             }
 
-                            AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage("USER_DATA_DOWNLOAD_SUCCESS"));
+                            AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_USER_DATA_DOWNLOAD_SUCCESS));
                         }
                         else if (mBgProcCtrl.procList[index].type == BgProcItem.TYPE.UPLOAD)
                         {
                             if (mBgProcCtrl.procList[index].status == BgProcItem.STATUS.NONE)
                             {
-                                AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage("DATA_UPLOAD_START"));
+                                AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_UPLOAD_START));
                                 progress.Report(new AppUtil.ProgressInfo(10, 0));
                             }
 
@@ -233,7 +233,7 @@ namespace MiraiSeedBackGround
                                 break;
                             }
 
-                            AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage("DATA_UPLOAD_SUCCESS"));
+                            AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_UPLOAD_SUCCESS));
                             //アップロード完了メッセージを表示させるため待ち時間を設ける
                             await Task.Delay(1500);
                         }
@@ -241,7 +241,7 @@ namespace MiraiSeedBackGround
                         {
                             if (mBgProcCtrl.procList[index].status == BgProcItem.STATUS.NONE)
                             {
-                                AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage("DATA_DOWNLOAD_START"));
+                                AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_DOWNLOAD_START));
                                 progress.Report(new AppUtil.ProgressInfo(10, 0));
                             }
 
@@ -257,7 +257,7 @@ namespace MiraiSeedBackGround
                                 break;
                             }
 
-                            AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage("DATA_DOWNLOAD_SUCCESS"));
+                            AppUtil.AppForm.ShowBalloonMessage(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_DOWNLOAD_SUCCESS));
                         }
                         else if (mBgProcCtrl.procList[index].type == BgProcItem.TYPE.END)
                         {
@@ -408,7 +408,7 @@ namespace MiraiSeedBackGround
                             AppUtil.Common.SaveToBinaryFile(mDownloadList, System.IO.Path.Combine(AppUtil.Config.DocDirPath, FILENAME_DOWNLOAD_LIST));
 
                             progress.Report(new AppUtil.ProgressInfo(0, -1));
-                            MessageBox.Show(String.Format(AppUtil.Message.GetMessage("TIME_OUT"), mBgProcCtrl.error), AppUtil.Message.GetMessage("ERROR_TITLE"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(String.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_TIME_OUT), mBgProcCtrl.error), AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE), MessageBoxButtons.OK, MessageBoxIcon.Error);
                             exitProcess = true;
                         }
                     }
@@ -424,7 +424,7 @@ namespace MiraiSeedBackGround
                         AppUtil.Common.DeleteFile(System.IO.Path.Combine(AppUtil.Config.DocDirPath, FILENAME_DOWNLOAD_LIST));
 
                         progress.Report(new AppUtil.ProgressInfo(0, -1));
-                        MessageBox.Show(mBgProcCtrl.error, AppUtil.Message.GetMessage("ERROR_TITLE"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(mBgProcCtrl.error, AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE), MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                         //ダウンロードファイルのテンポラリ削除。
                         string dlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate);
@@ -460,7 +460,7 @@ namespace MiraiSeedBackGround
             {
                 AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, "BG処理失敗");
                 AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, ex.Message);
-                MessageBox.Show(string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "BG処理エラー", "予期しないエラーが発生しました。"), AppUtil.Message.GetMessage("ERROR_TITLE"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "BG処理エラー", "予期しないエラーが発生しました。"), AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 exitProcess = true;
             }
 
@@ -624,7 +624,7 @@ namespace MiraiSeedBackGround
 
                 if (ret.result == BgProcItem.STATUS.ERROR)
                 {
-                    ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "アップロードエラー", "アップロードファイルの作成に失敗しました。");
+                    ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "アップロードエラー", "アップロードファイルの作成に失敗しました。");
                     return ret;
                 }
             }
@@ -657,7 +657,7 @@ namespace MiraiSeedBackGround
                             {
                                 //メインファイルのアップロードは完了しているが、移動に失敗した場合はアップロード失敗とみなす。
                                 ret.result = BgProcItem.STATUS.ERROR;
-                                ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "アップロードエラー", "アップロード済ファイルの移動に失敗しました。");
+                                ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "アップロードエラー", "アップロード済ファイルの移動に失敗しました。");
                                 break;
                             }
 
@@ -670,7 +670,7 @@ namespace MiraiSeedBackGround
                             {
                                 mUploadList.tableZipList[index].status = RequestItem.STATUS.ERROR;
                                 ret.result = BgProcItem.STATUS.ERROR;
-                                ret.errorMessage = AppUtil.Message.GetMessage("DATA_UPLOAD_ERROR");
+                                ret.errorMessage = AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_UPLOAD_ERROR);
                                 break;
                             }
                             else
@@ -892,7 +892,7 @@ namespace MiraiSeedBackGround
                     if (AppUtil.Common.CreateSubDirectory(AppUtil.Config.DLTempDirPath, DIR_NAME_FIRST_DOWNLOAD) == false)
                     {
                         ret.result = BgProcItem.STATUS.ERROR;
-                        ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "初回ダウンロードエラー", "ダウンロード用のテンポラリフォルダの作成に失敗しました。");
+                        ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "初回ダウンロードエラー", "ダウンロード用のテンポラリフォルダの作成に失敗しました。");
 
                     }
                     else
@@ -907,7 +907,7 @@ namespace MiraiSeedBackGround
                     if (retUserDataList.result == WebApiCtrl.ERROR_CODE.ERROR_TOKEN)
                     {
                         ret.result = BgProcItem.STATUS.ERROR;
-                        ret.errorMessage = AppUtil.Message.GetMessage("USER_DATA_DOWNLOAD_ERROR");
+                        ret.errorMessage = AppUtil.Message.GetMessage(AppMessage.MSG_KEY_USER_DATA_DOWNLOAD_ERROR);
                     }
                     else
                     {
@@ -956,7 +956,7 @@ namespace MiraiSeedBackGround
                             {
                                 mDownloadList.fileList[itemIndex].status = RequestItem.STATUS.ERROR;
                                 ret.result = BgProcItem.STATUS.ERROR;
-                                ret.errorMessage = AppUtil.Message.GetMessage("USER_DATA_DOWNLOAD_ERROR");
+                                ret.errorMessage = AppUtil.Message.GetMessage(AppMessage.MSG_KEY_USER_DATA_DOWNLOAD_ERROR);
                                 break;
                             }
                             else
@@ -995,7 +995,7 @@ namespace MiraiSeedBackGround
                     else if (await AppUtil.Common.MoveDownloadFilesToDirectory(srcDir, destDir, null) == false)
                     {
                         ret.result = BgProcItem.STATUS.ERROR;
-                        ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "初回ダウンロードエラー", "ダウンロードフォルダへのファイル移動に失敗しました。");
+                        ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "初回ダウンロードエラー", "ダウンロードフォルダへのファイル移動に失敗しました。");
                     }
                 }
             }
@@ -1121,7 +1121,7 @@ namespace MiraiSeedBackGround
                         {
                             AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, string.Format("ダウンロードリスト作成日時不正。[{0}]", retDownloadList.info.createDateTime));
                             ret.result = BgProcItem.STATUS.ERROR;
-                            ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "ダウンロードエラー", "ダウンロード用のテンポラリフォルダの作成に失敗しました。");
+                            ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "ダウンロードエラー", "ダウンロード用のテンポラリフォルダの作成に失敗しました。");
 
                             break;
                         }
@@ -1177,7 +1177,7 @@ namespace MiraiSeedBackGround
                         if (AppUtil.Common.CreateSubDirectory(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate) == false)
                         {
                             ret.result = BgProcItem.STATUS.ERROR;
-                            ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "ダウンロードエラー", "ダウンロード用のテンポラリフォルダの作成に失敗しました。");
+                            ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "ダウンロードエラー", "ダウンロード用のテンポラリフォルダの作成に失敗しました。");
 
                             break;
                         }
@@ -1191,7 +1191,7 @@ namespace MiraiSeedBackGround
                             if (AppUtil.Common.CreateModuleListCsvFile(targetPath, retDownloadList.info.modules) == false)
                             {
                                 ret.result = BgProcItem.STATUS.ERROR;
-                                ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "ダウンロードエラー", "モジュール情報のCSVファイル出力に失敗しました。");
+                                ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "ダウンロードエラー", "モジュール情報のCSVファイル出力に失敗しました。");
 
                                 break;
                             }
@@ -1214,7 +1214,7 @@ namespace MiraiSeedBackGround
                         if (retDownloadList.result == WebApiCtrl.ERROR_CODE.ERROR_TOKEN)
                         {
                             ret.result = BgProcItem.STATUS.ERROR;
-                            ret.errorMessage = AppUtil.Message.GetMessage("DATA_DOWNLOAD_ERROR");
+                            ret.errorMessage = AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_DOWNLOAD_ERROR);
                             break;
                         }
                         else
@@ -1281,7 +1281,7 @@ namespace MiraiSeedBackGround
                             {
                                 mDownloadList.fileList[itemIndex].status = RequestItem.STATUS.ERROR;
                                 ret.result = BgProcItem.STATUS.ERROR;
-                                ret.errorMessage = AppUtil.Message.GetMessage("DATA_DOWNLOAD_ERROR");
+                                ret.errorMessage = AppUtil.Message.GetMessage(AppMessage.MSG_KEY_DATA_DOWNLOAD_ERROR);
                                 break;
                             }
                             else
@@ -1322,7 +1322,7 @@ namespace MiraiSeedBackGround
                 else if (await AppUtil.Common.MoveDownloadFilesToDirectory(srcDir, dlDestDir, new MoveDirectryProgressInfo(progress, startRate: 0.7f, maxRate: 0.3f)) == false)
                 {
                     ret.result = BgProcItem.STATUS.ERROR;
-                    ret.errorMessage = string.Format(AppUtil.Message.GetMessage("FATAL_ERROR"), "ダウンロードエラー", "ダウンロードフォルダへのファイル移動に失敗しました。");
+                    ret.errorMessage = string.Format(AppUtil.Message.GetMessage(AppMessage.MSG_KEY_FATAL_ERROR), "ダウンロードエラー", "ダウンロードフォルダへのファイル移動に失敗しました。");
                     break;
                 }
 
