@@ -1144,15 +1144,15 @@ namespace MiraiSeedBackGround
                             }
                         }
 
-                        // Options "0", "1" and "3" are downloaded as modules, "2" is skipped, and
-                        // any other value is logged and skipped.
+                        // Options REGIST, UPDATE and CHANGE_ORDER are downloaded as modules, DELETE is
+                        // skipped, and any other value is logged and skipped.
                         for (int index = 0; index < retDownloadList.info.modules.Count(); index++)
                         {
                             //削除対象ファイルはここでは取得するが、処理としては上書き対象ファイルのみ行うために、削除は行わない。
                             //ここでズラズラとリストした情報を、のちほどモジュール情報のCSVファイルとして出力する。
-                            if ((retDownloadList.info.modules[index].option == "0") ||
-                                (retDownloadList.info.modules[index].option == "1") ||
-                                (retDownloadList.info.modules[index].option == "3"))
+                            if ((retDownloadList.info.modules[index].option == WebApiCtrl.RESPONSE_MOD_STATUS_REGIST) ||
+                                (retDownloadList.info.modules[index].option == WebApiCtrl.RESPONSE_MOD_STATUS_UPDATE) ||
+                                (retDownloadList.info.modules[index].option == WebApiCtrl.RESPONSE_MOD_STATUS_CHANGE_ORDER))
                             {
                                 if (IsInsideDirectory(listTempDir, retDownloadList.info.modules[index].name))
                                 {
@@ -1163,7 +1163,7 @@ namespace MiraiSeedBackGround
                                     AppLog.WritelLog(AppLog.LOG_LEVEL.ERROR, string.Format("モジュール名不正のためダウンロードリストへは追加しない。[{0}]", retDownloadList.info.modules[index].name));
                                 }
                             }
-                            else if (retDownloadList.info.modules[index].option == "2")
+                            else if (retDownloadList.info.modules[index].option == WebApiCtrl.RESPONSE_MOD_STATUS_DELETE)
                             {
                                 AppLog.WritelLog(AppLog.LOG_LEVEL.INFO, string.Format("削除モジュールのためダウンロードリストへは追加しない。moduleId=[{0}]", retDownloadList.info.modules[index].name));
                             }
@@ -1182,8 +1182,8 @@ namespace MiraiSeedBackGround
                             break;
                         }
 
-                        // The CSV is written from the full module list, including "2" entries and
-                        // the names rejected above.
+                        // The CSV is written from the full module list, including DELETE entries and the
+                        // names rejected above.
                         if (retDownloadList.info.modules.Count() != 0)
                         {
                             //更新対象モジュールが存在する場合はモジュール情報のCSVをテンポラリフォルダへ出力する。
