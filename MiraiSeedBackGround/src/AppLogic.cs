@@ -137,8 +137,7 @@ namespace MiraiSeedBackGround
                         {
                             string macAddress = AppUtil.Common.GetMacAddress();
 
-                            WebApiCtrl.ResultUserAuth retUserAuth = new WebApiCtrl.ResultUserAuth();
-                            retUserAuth = await mWebApiCtrl.RequestUserAuth(AppUtil.Config.SchoolCode, AppUtil.Config.LoginURLRandomString, AppUtil.Config.HashString, macAddress);
+                            WebApiCtrl.ResultUserAuth retUserAuth = await mWebApiCtrl.RequestUserAuth(AppUtil.Config.SchoolCode, AppUtil.Config.LoginURLRandomString, AppUtil.Config.HashString, macAddress);
                             if (retUserAuth.result == WebApiCtrl.ERROR_CODE.NORMAL)
                             {
                                 mBgProcCtrl.procList[index].status = BgProcItem.STATUS.SUCCESS;
@@ -643,10 +642,9 @@ namespace MiraiSeedBackGround
                 {
                     if (mUploadList.tableZipList[index].status != RequestItem.STATUS.SUCCESS)
                     {
-                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.NORMAL;
                         // Table zips are sent one by one. The first failure stops the loop, and
                         // the rest keep their status for the retry.
-                        retCode = await mWebApiCtrl.RequestUpload(token, mUploadList.tableZipList[index].name, AppUtil.Config.AplVersion);
+                        WebApiCtrl.ERROR_CODE retCode = await mWebApiCtrl.RequestUpload(token, mUploadList.tableZipList[index].name, AppUtil.Config.AplVersion);
                         if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                         {
                             string dirName = System.IO.Path.GetDirectoryName(mUploadList.tableZipList[index].name);
@@ -924,10 +922,9 @@ namespace MiraiSeedBackGround
                     if (mDownloadList.fileList[itemIndex].status != RequestItem.STATUS.SUCCESS)
                     {
                         string dlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, DIR_NAME_FIRST_DOWNLOAD);
-                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.NORMAL;
                         // Files already SUCCESS are skipped, so a resumed list downloads only the
                         // rest.
-                        retCode = await mWebApiCtrl.RequestUserDataDownload(token, mDownloadList.fileList[itemIndex].name, mDownloadList.dlListID, dlTempDir);
+                        WebApiCtrl.ERROR_CODE retCode = await mWebApiCtrl.RequestUserDataDownload(token, mDownloadList.fileList[itemIndex].name, mDownloadList.dlListID, dlTempDir);
                         if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                         {
                             // The archive is the server name plus ".zip". A failed unzip also
@@ -1233,9 +1230,8 @@ namespace MiraiSeedBackGround
                     if (mDownloadList.fileList[itemIndex].status != RequestItem.STATUS.SUCCESS)
                     {
                         string dlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate);
-                        WebApiCtrl.ERROR_CODE retCode = WebApiCtrl.ERROR_CODE.NORMAL;
-                        retCode = await mWebApiCtrl.RequestDataDownload(token, mDownloadList.fileList[itemIndex].name, mDownloadList.dlListID,
-                                                                        dlTempDir, mDownloadList.fileList[itemIndex].isModule);
+                        WebApiCtrl.ERROR_CODE retCode = await mWebApiCtrl.RequestDataDownload(token, mDownloadList.fileList[itemIndex].name, mDownloadList.dlListID,
+                                                                                              dlTempDir, mDownloadList.fileList[itemIndex].isModule);
                         if (retCode == WebApiCtrl.ERROR_CODE.NORMAL)
                         {
                             string zipFilePath = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate, mDownloadList.fileList[itemIndex].name) + ".zip";
