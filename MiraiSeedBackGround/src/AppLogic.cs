@@ -331,16 +331,16 @@ namespace MiraiSeedBackGround
 
                             if (existRetryTarget == false)
                             {
-                                for (i = 0; i < mUploadList.ykanjiImageZipList.Count(); i++)
+                                for (i = 0; i < mUploadList.kanjiImageZipList.Count(); i++)
                                 {
-                                    if (mUploadList.ykanjiImageZipList[i].status == RequestItem.STATUS.RETRY)
+                                    if (mUploadList.kanjiImageZipList[i].status == RequestItem.STATUS.RETRY)
                                     {
-                                        if (mUploadList.ykanjiImageZipList[i].retry >= AppUtil.Config.MaxRetryCount)
+                                        if (mUploadList.kanjiImageZipList[i].retry >= AppUtil.Config.MaxRetryCount)
                                         {
                                             break;
                                         }
 
-                                        mUploadList.ykanjiImageZipList[i].retry += 1;
+                                        mUploadList.kanjiImageZipList[i].retry += 1;
                                         existRetryTarget = true;
                                         break;
                                     }
@@ -602,7 +602,7 @@ namespace MiraiSeedBackGround
 
                     for (int index = 0; index < imageList.Count(); index++)
                     {
-                        mUploadList.ykanjiImageZipList.Add(new RequestItem(false, imageList[index], RequestItem.STATUS.NONE, 0));
+                        mUploadList.kanjiImageZipList.Add(new RequestItem(false, imageList[index], RequestItem.STATUS.NONE, 0));
                     }
 
                     //アップロード対象ファイルがなく、かつテンポラリフォルダにファイルが存在している場合はアップロード済フォルダへ移動する
@@ -630,7 +630,7 @@ namespace MiraiSeedBackGround
             //アップロード処理
             MoveDirectryProgressInfo progressInfo = new MoveDirectryProgressInfo(progress, startRate: 0.4f, maxRate: 0.6f);
             // With nothing to send, the step counts as success.
-            if ((mUploadList.tableZipList.Count() == 0) && (mUploadList.ykanjiImageZipList.Count() == 0))
+            if ((mUploadList.tableZipList.Count() == 0) && (mUploadList.kanjiImageZipList.Count() == 0))
             {
                 AppLog.WritelLog(AppLog.LOG_LEVEL.INFO, "アップロード対象ファイルが存在しないため処理終了。");
                 progress.Report(new AppUtil.ProgressInfo(1, 1));
@@ -681,7 +681,7 @@ namespace MiraiSeedBackGround
                         }
 
                         //進捗バー更新
-                        int max = mUploadList.tableZipList.Count() + mUploadList.ykanjiImageZipList.Count();
+                        int max = mUploadList.tableZipList.Count() + mUploadList.kanjiImageZipList.Count();
                         // Both lists share one count. With 3 table zips and 2 image zips, the
                         // second table reports 2 of 5 and the first image 4 of 5, within the 0.4
                         // to 1.0 band.
@@ -694,9 +694,9 @@ namespace MiraiSeedBackGround
                 if (ret.result == BgProcItem.STATUS.NONE)
                 {
                     // Images are sent only when every table zip succeeded.
-                    for (int index = 0; index < mUploadList.ykanjiImageZipList.Count(); index++)
+                    for (int index = 0; index < mUploadList.kanjiImageZipList.Count(); index++)
                     {
-                        if (mUploadList.ykanjiImageZipList[index].status != RequestItem.STATUS.SUCCESS)
+                        if (mUploadList.kanjiImageZipList[index].status != RequestItem.STATUS.SUCCESS)
                         {
                             bool doImageUpload = false;
 
@@ -734,10 +734,10 @@ namespace MiraiSeedBackGround
                                 break;
                             }
 
-                            WebApiCtrl.ERROR_CODE retCodeZip = await mWebApiCtrl.RequestImageUpload(token, mUploadList.ykanjiImageZipList[index].name, AppUtil.Config.AplVersion);
+                            WebApiCtrl.ERROR_CODE retCodeZip = await mWebApiCtrl.RequestImageUpload(token, mUploadList.kanjiImageZipList[index].name, AppUtil.Config.AplVersion);
                             if (retCodeZip == WebApiCtrl.ERROR_CODE.NORMAL)
                             {
-                                mUploadList.ykanjiImageZipList[index].status = RequestItem.STATUS.SUCCESS;
+                                mUploadList.kanjiImageZipList[index].status = RequestItem.STATUS.SUCCESS;
                             }
                             else
                             {
@@ -752,9 +752,9 @@ namespace MiraiSeedBackGround
                                     // ExecBgProcess raises the item's retry counter before each
                                     // retry. Once the counter reaches MaxRetryCount, the image is
                                     // logged and the step succeeds anyway.
-                                    if (mUploadList.ykanjiImageZipList[index].retry < AppUtil.Config.MaxRetryCount)
+                                    if (mUploadList.kanjiImageZipList[index].retry < AppUtil.Config.MaxRetryCount)
                                     {
-                                        mUploadList.ykanjiImageZipList[index].status = RequestItem.STATUS.RETRY;
+                                        mUploadList.kanjiImageZipList[index].status = RequestItem.STATUS.RETRY;
                                         ret.result = BgProcItem.STATUS.RETRY;
                                     }
                                     else
@@ -766,7 +766,7 @@ namespace MiraiSeedBackGround
                             }
 
                             //進捗バー更新
-                            int max = mUploadList.tableZipList.Count() + mUploadList.ykanjiImageZipList.Count();
+                            int max = mUploadList.tableZipList.Count() + mUploadList.kanjiImageZipList.Count();
                             int step = mUploadList.tableZipList.Count() + index + 1;
                             progressInfo.Report(max, step);
                         }

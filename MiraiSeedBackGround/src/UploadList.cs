@@ -17,6 +17,6 @@ namespace MiraiSeedBackGround
         /// <summary>
         /// 漢字画像のZIPリスト
         /// </summary>
-        public List<RequestItem> ykanjiImageZipList = new List<RequestItem>();
+        public List<RequestItem> kanjiImageZipList = new List<RequestItem>();
     }
 }
