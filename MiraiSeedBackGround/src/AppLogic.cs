@@ -426,7 +426,7 @@ namespace MiraiSeedBackGround
                         MessageBox.Show(mBgProcCtrl.error, AppUtil.Message.GetMessage(AppMessage.MSG_KEY_ERROR_TITLE), MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                         //ダウンロードファイルのテンポラリ削除。
-                        string dlTempDir = System.IO.Path.Combine(AppUtil.Config.DLTempDirPath, mDownloadList.lastDlDate);
+                        string dlTempDir;
                         // The folder matches where the download steps put their files: the fixed
                         // "first" folder for a first download, and the lastDlDate folder for a
                         // sync.
